@@ -1910,6 +1910,7 @@ public partial class DisplayLinkedChallans : BasePage
             lblSurcharge.Text = string.Format("Surcharge: {0}", "Nil");
             lblCess.Text = string.Format("Cess: {0}", "Nil");
             lblTaxDed.Text = string.Format((_formType == Jalsano.Framework.FormType.Form27E) ? "Tax Coll: {0}" : "Tax Ded: {0}", "Nil");
+            return;
         }
 
         if (currentPageIndex == 1)
