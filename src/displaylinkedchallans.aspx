@@ -69,8 +69,8 @@
             <td><asp:Label ID="lblChallanQuarter" runat="server" Text='<%# Eval("Quarter") %>' /></td>
             <td><asp:Label ID="lblSection" runat="server" Text='<%# Eval("Section") %>' /></td>
             <td><asp:Label ID="lblITax" runat="server" Text='<%# Eval("ITax") %>' /></td>
-            <td><asp:Label ID="lblSurcharge" runat="server" Text='<%# Eval("AdditionalCharges") %>' /></td>
-            <td><asp:Label ID="lblCess" runat="server" Text='<%# Eval("Cess") %>' /></td>
+            <td><asp:Label ID="lblChallanSurcharge" runat="server" Text='<%# Eval("AdditionalCharges") %>' /></td>
+            <td><asp:Label ID="lblChallanCess" runat="server" Text='<%# Eval("Cess") %>' /></td>
             <td><asp:Label ID="lblITSurCess" runat="server" Text='<%# Eval("ITSurCess") %>' /></td>
             <td><asp:Label ID="lblTotalChallanAmount" runat="server" Text='<%# Eval("TotalChallanAmount") %>' /></td>
             <td><asp:Label ID="lblBankChallanNumber" runat="server" Text='<%# Eval("BankChallanNumber") %>' /></td>

@@ -232,12 +232,25 @@ public class Browser
         return Post("", "", new[] { id, Regex.Match(Html, "name=\"" + Regex.Escape(Name(id)) + "\"[^>]*value=\"([^\"]*)\"").Groups[1].Value }.Concat(changes).ToArray());
     }
 
-    /// <summary>A control's text: a label's or a link's inner text, or an input's value.</summary>
+    /// <summary>A control's text: an input's value, else its inner text.</summary>
     public string Text(string id)
     {
-        Match match = Regex.Match(Html, "id=\"[^\"]*_" + Regex.Escape(id) + "(?:_\\d+)?\"[^>]*?(?:value=\"([^\"]*)\"[^>]*)?>([^<]*)");
+        Match match = Regex.Match(Html, "<(\\w+)[^>]*id=\"[^\"]*_" + Regex.Escape(id) + "(?:_\\d+)?\"[^>]*>([^<]*)");
         Assert.True(match.Success, "no control " + id);
-        return WebUtility.HtmlDecode(match.Groups[1].Success ? match.Groups[1].Value : match.Groups[2].Value);
+        return match.Groups[1].Value == "input" ? Attributes(match.Value)["value"] : WebUtility.HtmlDecode(match.Groups[2].Value);
+    }
+
+    /// <summary>Clicks the link of a repeater row (0 the first), as its href does.</summary>
+    public Browser Link(string id, int row, params string[] changes)
+    {
+        string target = Regex.Matches(Html, "__doPostBack\\(&#39;([^&]*\\$" + id + ")&#39;").Cast<Match>().ElementAt(row).Groups[1].Value;
+        return Post(target, "", changes);
+    }
+
+    /// <summary>The texts of a repeater's labels of that id, row by row.</summary>
+    public string[] Column(string id)
+    {
+        return Regex.Matches(Html, "id=\"[^\"]*_" + id + "(?:_\\d+)?\"[^>]*>([^<]*)<").Cast<Match>().Select(m => m.Groups[1].Value).ToArray();
     }
 
     public bool Enabled(string id)
