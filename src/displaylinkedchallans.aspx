@@ -45,6 +45,12 @@
 <asp:HiddenField ID="selPageSizeUnlink" runat="server" />
 <asp:HiddenField ID="selPageIndexUnlinked" runat="server" />
 <asp:HiddenField ID="selPageSizeUnlinked" runat="server" />
+<%-- Outside the views, so that the confirmed postbacks find them visible whichever view is shown. --%>
+<p>
+        <asp:Button ID="btnUnlink" runat="server" Text="Unlink" OnClick="btnUnlink_Click" />
+        <asp:Button ID="btnUnlinkAll" runat="server" Text="Unlink All" OnClick="btnUnlinkAll_Click" />
+        <asp:Button ID="btnUnlinked" runat="server" Text="Unlinked" OnClick="btnUnlinked_Click" />
+</p>
 <asp:MultiView ID="vwDisplayLinkedChallan" runat="server" ActiveViewIndex="0">
 <asp:View ID="vwLinked" runat="server">
     <p>
@@ -56,9 +62,6 @@
             <asp:ListItem Value="0" Text="Unlinked" />
         </asp:DropDownList>
         <asp:Button ID="btnLoadChallan" runat="server" Text="Show" OnClick="btnLoadChallan_Click" />
-        <asp:Button ID="btnUnlink" runat="server" Text="Unlink" OnClick="btnUnlink_Click" />
-        <asp:Button ID="btnUnlinkAll" runat="server" Text="Unlink All" OnClick="btnUnlinkAll_Click" />
-        <asp:Button ID="btnUnlinked" runat="server" Text="Unlinked" OnClick="btnUnlinked_Click" />
     </p>
     <asp:Panel ID="navPanel" runat="server" Height="340" ScrollBars="Auto">
     <asp:Repeater ID="rptrChallan" runat="server" OnItemCommand="rptrChallan_ItemCommand" OnItemDataBound="rptrChallan_ItemDataBound">

@@ -270,7 +270,7 @@ public partial class DisplayLinkedChallans : BasePage
     }
 
     /// <summary>
-    /// After a page change, rows whose DeductionID is in the session list are shown unchecked. This
+    /// After a page change, rows whose DedChallanLinkID is in the session list are shown unchecked. This
     /// keeps the selection consistent across pages.
     /// </summary>
     private void UpdateSelectUnselect()
@@ -281,8 +281,8 @@ public partial class DisplayLinkedChallans : BasePage
             for (int i = 0; i < rptrUnlink.Items.Count; i++)
             {
                 CheckBox chkSelect = (CheckBox)rptrUnlink.Items[i].FindControl("chkSelect");
-                Label lblDeductionID = (Label)rptrUnlink.Items[i].FindControl("lblDeductionID");
-                if (lstSelItems.Contains(Convert.ToInt32(lblDeductionID.Text)))
+                Label lblDedChallanLinkID = (Label)rptrUnlink.Items[i].FindControl("lblDedChallanLinkID");
+                if (lstSelItems.Contains(Convert.ToInt32(lblDedChallanLinkID.Text)))
                 {
                     chkSelect.Checked = false;
                 }
@@ -2135,6 +2135,7 @@ public partial class DisplayLinkedChallans : BasePage
 
     protected void btnLinkedDeductionLast_Click(object sender, EventArgs e)
     {
+        UpdateSession();
         int pageId;
         int pageSize = Convert.ToInt32(selPageSizeUnlink.Value);
 
