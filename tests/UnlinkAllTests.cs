@@ -63,6 +63,7 @@ public class UnlinkAllTests
         Assert.Equal(2, Links());
         browser = Opened(true, 1).Click("btnUnlinkAllUnlinkAll", "ddlQuarterUnlinkAll", "1");
         Assert.Contains("ConfirmUnlink();", browser.Html);
+        Assert.InRange(browser.Html.IndexOf("function ConfirmUnlink("), 0, browser.Html.IndexOf("ConfirmUnlink();"));
         Assert.Equal(2, Links());
         browser.Post("", "Unlink", "ddlQuarterUnlinkAll", "1");
         Assert.Equal(1, Links());

@@ -79,6 +79,7 @@ public class UnlinkTests
         browser = Opened(true, 1).Click("btnUnlink");
         browser.Click("btnUnlinkDeduction", "hdnIsUnchecked", "True", "rptrUnlink$ctl01$chkSelect", null);
         Assert.Contains("ConfirmUnlinkSelected();", browser.Html);
+        Assert.InRange(browser.Html.IndexOf("function ConfirmUnlinkSelected("), 0, browser.Html.IndexOf("ConfirmUnlinkSelected();"));
         Assert.Equal(12, Links());
         browser.Post("", "UnlinkSelected");
         Assert.Equal(11, Links());
