@@ -372,7 +372,7 @@ public partial class DisplayLinkedChallans : BasePage
                          _Cess = deduction.EducationCess,
                          _TaxDed = deduction.TaxDeducted,
                          _TaxRate = deduction.TaxDeductedRate,
-                         deductDate = deduction.DeductedDate.ToString("dd/MM/yyyy")
+                         deductDate = (deduction.DeductedDate == Jalsano.Framework.Common.DefaultDate) ? string.Empty : deduction.DeductedDate.ToString("dd/MM/yyyy")
                      }).ToList();
 
         rptrDeduction.DataSource = items;
@@ -1571,7 +1571,7 @@ public partial class DisplayLinkedChallans : BasePage
     protected void btnDeleteUnLinkedDeduction_Click(object sender, EventArgs e)
     {
         UpdateSessionForUnlinkedDeductions();
-        List<int> ids = (List<int>)ViewState["SelectedIDs"];
+        List<int> ids = (List<int>)ViewState["SelectedIDs"] ?? new List<int>();
         string strIds = String.Join(",", ids.ConvertAll<string>(delegate(int x) { return x.ToString(); }).ToArray());
 
         if (new Jalsano.TDS.BusinessLayer.Facade.DeductionFacade().DeleteUnlinkedDeductions(SessionHelper.Current.SelectedBranchID, strIds))
@@ -1627,6 +1627,7 @@ public partial class DisplayLinkedChallans : BasePage
             ddlUnLinkedDeductionGoTo.Enabled = false;
             txtUnLinkedDeductionGoToPage.Enabled = false;
             txtUnLinkedDeductionGoToPage.Text = "0";
+            return;
         }
 
         if (currentPageIndex == 1)
@@ -2025,7 +2026,7 @@ public partial class DisplayLinkedChallans : BasePage
 
         int deductionCount;
         // After a successful unlink, the challan list, the unlink grid and the linked-deduction
-        // grid are all reloaded from page 1. They share one count taken after the unlink.
+        // grid are all reloaded from page 1. Each pager counts with its own grid's name filter.
         if (lstSelItems.Count > 0 && new Jalsano.TDS.BusinessLayer.Facade.ChallanDeductionLinkFacade().UnLinkOnDeductionID(lstSelItems, false))
         {
             selPageSizeChallan.Value = "10";
@@ -2043,7 +2044,8 @@ public partial class DisplayLinkedChallans : BasePage
 
             LoadDedsPaged(1, 10, Jalsano.Framework.Common.ConvertToInt(hdnChallanID.Value));
 
-            UpdateStatusOfDeds(1, deductionCount, 10);
+            UpdateStatusOfDeds(1, new Jalsano.TDS.BusinessLayer.Facade.ChallanDeductionLinkFacade().GetDedsCount(
+                    SessionHelper.Current.SelectedBranchID, (int)(short)(int)_formType, Jalsano.Framework.Common.ConvertToInt(hdnChallanID.Value), txtDeductionName.Text), 10);
         }
     }
 

@@ -52,7 +52,7 @@ public class UnlinkedDeductionTests
         Assert.Contains("alert('Record deleted successfully')", browser.Html);
         Assert.Equal("Showing 1-10 of 13 [Page 1 of 2]", browser.Text("lblUnLinkedDeductionStatus"));
         Assert.Equal(0, Site.Runner.Count("SELECT COUNT(*) FROM Deduction WHERE DeductionID IN (8, 4)"));
-        Assert.Contains("alert('Deletion failed.')", browser.Click("btnDeleteUnLinkedDeduction", "hdnIsUnchecked", "True").Html);
+        Assert.Contains("alert('Deletion failed.')", browser.Click("btnDeleteUnLinkedDeduction").Html);
     }
 
     [Fact]
