@@ -320,7 +320,7 @@ public partial class DisplayLinkedChallans : BasePage
     private void LoadDeductions(int pageIndex, int pageSize, int challanID, string deducteeName)
     {
         List<Jalsano.TDS.BusinessObjects.Deduction> deductions = new Jalsano.TDS.BusinessLayer.Facade.ChallanDeductionLinkFacade().GetDeds(pageIndex, pageSize,
-                                                                  SessionHelper.Current.SelectedBranchID, (short)(int)_formType, challanID, deducteeName);
+                                                                  SessionHelper.Current.SelectedBranchID, (int)_formType, challanID, deducteeName);
         var items = (from deduction in deductions
                      select new
                      {
@@ -356,7 +356,7 @@ public partial class DisplayLinkedChallans : BasePage
     {  
         string deducteeName = txtDeductionName.Text;
         List<Jalsano.TDS.BusinessObjects.Deduction> deductions = new Jalsano.TDS.BusinessLayer.Facade.ChallanDeductionLinkFacade().GetDeds(pageIndex, pageSize,
-                                                                  SessionHelper.Current.SelectedBranchID, (short)(int)_formType, challanID, deducteeName);
+                                                                  SessionHelper.Current.SelectedBranchID, (int)_formType, challanID, deducteeName);
         var items = (from deduction in deductions
                      select new
                      {
@@ -388,7 +388,7 @@ public partial class DisplayLinkedChallans : BasePage
     {
         string deducteeName = txtLinkedDeductionName.Text;
         List<Jalsano.TDS.BusinessObjects.Deduction> deductions = new Jalsano.TDS.BusinessLayer.Facade.ChallanDeductionLinkFacade().GetDeds(pageIndex, pageSize,
-                                                                  SessionHelper.Current.SelectedBranchID, (short)(int)_formType, challanID, deducteeName);
+                                                                  SessionHelper.Current.SelectedBranchID, (int)_formType, challanID, deducteeName);
         var items = (from deduction in deductions
                      select new { SLNo = deduction.DeductionSerialNo, DeductionID = deduction.DeductionID, Quarter = deduction.Quarter, Section = deduction.SectionName, 
                          Date = deduction.PaymentDate.ToString("dd/MMM/yyyy"), deducteeName = deduction.DeducteeName, ITax = deduction.IncomeTax, AdditionalCharges = deduction.Surcharge, Cess = deduction.EducationCess, ITSurCess = deduction.TaxDeducted, IsSelect = deduction.HasPartPaymentDetail ? false : true,DedChallanLinkID= deduction.DedChallanLinkID,ChallanSrno=deduction.ChallanSrNo })
@@ -676,7 +676,7 @@ public partial class DisplayLinkedChallans : BasePage
                 lblDedListed.Text = "Coll. Listed: 0";
                 lblTaxDed.Text = "Tax Coll: Nil";
                 lblDeductionDetail.Text = "Collection Details";
-                hdnFormType.Value = _formType+"";
+                hdnFormType.Value = _formType.ToString();
             }
             else
             {
@@ -829,7 +829,7 @@ public partial class DisplayLinkedChallans : BasePage
             List<Jalsano.TDS.BusinessObjects.Deduction> deductions = new Jalsano.TDS.BusinessLayer.Facade.ChallanDeductionLinkFacade().GetDeds(
             Jalsano.Framework.Common.ConvertToInt(selPageIndexUnlink.Value)
             , Jalsano.Framework.Common.ConvertToInt(selPageSizeUnlink.Value), SessionHelper.Current.SelectedBranchID
-            , (short)(int)_formType, Jalsano.Framework.Common.ConvertToInt(hdnChallanID.Value), string.Empty);
+            , (int)_formType, Jalsano.Framework.Common.ConvertToInt(hdnChallanID.Value), string.Empty);
 
             var items = (from deduction in deductions select 
                          new { SLNo = deduction.DeductionSerialNo, DeductionID = deduction.DeductionID, Quarter = deduction.Quarter, ChallanSrNo = deduction.ChallanSrNo, Section = deduction.SectionName, 
@@ -872,10 +872,10 @@ public partial class DisplayLinkedChallans : BasePage
     {
         if (e.CommandArgument.ToString() != string.Empty && e.CommandName == "Load")
         {
-            hdnChallanID.Value = Convert.ToString(e.CommandArgument.ToString());
-            hdnChallanQuarter.Value = (((Label)e.Item.FindControl("lblChallanQuarter"))).Text;
-            hdnChallanSrNo.Value = (((Label)e.Item.FindControl("lblChalSerNo"))).Text;
-            hdnSection.Value = (((Label)e.Item.FindControl("lblSection"))).Text;
+            hdnChallanID.Value = e.CommandArgument.ToString();
+            hdnChallanQuarter.Value = ((Label)e.Item.FindControl("lblChallanQuarter")).Text;
+            hdnChallanSrNo.Value = ((Label)e.Item.FindControl("lblChalSerNo")).Text;
+            hdnSection.Value = ((Label)e.Item.FindControl("lblSection")).Text;
             txtDeductionName.Text = string.Empty;
             if (Jalsano.Framework.Common.ConvertToInt(hdnChallanID.Value) > 0)
             {
@@ -1193,7 +1193,7 @@ public partial class DisplayLinkedChallans : BasePage
         if (!(int.TryParse(txtChallanGoToPage.Text, out result)))
             return;
 
-        selPageSizeChallan.Value = Convert.ToString(ddlChallanGoTo.Text);
+        selPageSizeChallan.Value = ddlChallanGoTo.Text;
         int pageSize = Convert.ToInt32(selPageSizeChallan.Value);
         int totalRowCount = GetChallanCount(Convert.ToInt32(ddlType.SelectedItem.Value));
         int extraRows = ((totalRowCount % pageSize) > 0) ? 1 : 0;
@@ -1500,7 +1500,7 @@ public partial class DisplayLinkedChallans : BasePage
         if (!(int.TryParse(txtUnLinkedDeductionGoToPage.Text, out result)))
             return;
 
-        selPageSizeUnlinked.Value = Convert.ToString(ddlUnLinkedDeductionGoTo.Text);
+        selPageSizeUnlinked.Value = ddlUnLinkedDeductionGoTo.Text;
         int pageSize = Convert.ToInt32(selPageSizeUnlinked.Value);
         int totalRowCount = new Jalsano.TDS.BusinessLayer.Facade.DeductionFacade().GetUnlinkedDedsCount(
             SessionHelper.Current.SelectedBranchID, Convert.ToInt32(_formType)
@@ -1738,7 +1738,7 @@ public partial class DisplayLinkedChallans : BasePage
         selPageIndexDeds.Value = "1";
         LoadDedsPaged(1, 10, Jalsano.Framework.Common.ConvertToInt(hdnChallanID.Value));
 
-        int deductionCount = new Jalsano.TDS.BusinessLayer.Facade.ChallanDeductionLinkFacade().GetDedsCount(SessionHelper.Current.SelectedBranchID, (short)(int)_formType,
+        int deductionCount = new Jalsano.TDS.BusinessLayer.Facade.ChallanDeductionLinkFacade().GetDedsCount(SessionHelper.Current.SelectedBranchID, (int)_formType,
             Jalsano.Framework.Common.ConvertToInt(hdnChallanID.Value), txtDeductionName.Text);
         UpdateStatusOfDeds(1, deductionCount, 10);
         SetDeductionStatus(txtDeductionName.Text.Trim());
@@ -1749,7 +1749,7 @@ public partial class DisplayLinkedChallans : BasePage
         int pageSize = Convert.ToInt32(selPageSizeDeds.Value);
 
         int totalRowCount = new Jalsano.TDS.BusinessLayer.Facade.ChallanDeductionLinkFacade().GetDedsCount(SessionHelper.Current.SelectedBranchID,
-            (short)(int)_formType, Jalsano.Framework.Common.ConvertToInt(hdnChallanID.Value), txtDeductionName.Text);
+            (int)_formType, Jalsano.Framework.Common.ConvertToInt(hdnChallanID.Value), txtDeductionName.Text);
         selPageIndexDeds.Value = "1";
         LoadDeductions(1, pageSize, Jalsano.Framework.Common.ConvertToInt(hdnChallanID.Value), txtDeductionName.Text.Trim());
 
@@ -1761,7 +1761,7 @@ public partial class DisplayLinkedChallans : BasePage
         int pageSize = Convert.ToInt32(selPageSizeDeds.Value);
 
         int totalRowCount = new Jalsano.TDS.BusinessLayer.Facade.ChallanDeductionLinkFacade().GetDedsCount(SessionHelper.Current.SelectedBranchID,
-            (short)(int)_formType, Jalsano.Framework.Common.ConvertToInt(hdnChallanID.Value), txtDeductionName.Text);
+            (int)_formType, Jalsano.Framework.Common.ConvertToInt(hdnChallanID.Value), txtDeductionName.Text);
 
         int extraRows = totalRowCount % pageSize;
         int totalPages = ((totalRowCount - extraRows) / pageSize);
@@ -1780,7 +1780,7 @@ public partial class DisplayLinkedChallans : BasePage
         int pageSize = Convert.ToInt32(selPageSizeDeds.Value);
 
         int totalRowCount = new Jalsano.TDS.BusinessLayer.Facade.ChallanDeductionLinkFacade().GetDedsCount(SessionHelper.Current.SelectedBranchID,
-            (short)(int)_formType, Jalsano.Framework.Common.ConvertToInt(hdnChallanID.Value), txtDeductionName.Text);
+            (int)_formType, Jalsano.Framework.Common.ConvertToInt(hdnChallanID.Value), txtDeductionName.Text);
 
         int extraRows = ((totalRowCount % pageSize) > 0) ? 1 : 0;
         int totalPages = ((totalRowCount - totalRowCount % pageSize) / pageSize) + extraRows;
@@ -1799,7 +1799,7 @@ public partial class DisplayLinkedChallans : BasePage
         int pageSize = Convert.ToInt32(selPageSizeDeds.Value);
 
         int totalRowCount = new Jalsano.TDS.BusinessLayer.Facade.ChallanDeductionLinkFacade().GetDedsCount(SessionHelper.Current.SelectedBranchID,
-            (short)(int)_formType, Jalsano.Framework.Common.ConvertToInt(hdnChallanID.Value), txtDeductionName.Text);
+            (int)_formType, Jalsano.Framework.Common.ConvertToInt(hdnChallanID.Value), txtDeductionName.Text);
 
         int extraRows = ((totalRowCount % pageSize) > 0) ? 1 : 0;
         int totalPages = ((totalRowCount - totalRowCount % pageSize) / pageSize) + extraRows;
@@ -1815,10 +1815,10 @@ public partial class DisplayLinkedChallans : BasePage
         if (!(int.TryParse(txtDeductionGoToPage.Text, out result)))
             return;
 
-        selPageSizeDeds.Value = Convert.ToString(ddlDeductionGoTo.Text);
+        selPageSizeDeds.Value = ddlDeductionGoTo.Text;
         int pageSize = Convert.ToInt32(selPageSizeDeds.Value);
         int totalRowCount = new Jalsano.TDS.BusinessLayer.Facade.ChallanDeductionLinkFacade().GetDedsCount(SessionHelper.Current.SelectedBranchID,
-            (short)(int)_formType, Jalsano.Framework.Common.ConvertToInt(hdnChallanID.Value), txtDeductionName.Text);
+            (int)_formType, Jalsano.Framework.Common.ConvertToInt(hdnChallanID.Value), txtDeductionName.Text);
 
         int extraRows = ((totalRowCount % pageSize) > 0) ? 1 : 0;
         int totalPages = ((totalRowCount - totalRowCount % pageSize) / pageSize) + extraRows;
@@ -1853,7 +1853,7 @@ public partial class DisplayLinkedChallans : BasePage
         }
 
         int totalRowCount = new Jalsano.TDS.BusinessLayer.Facade.ChallanDeductionLinkFacade().GetDedsCount(SessionHelper.Current.SelectedBranchID,
-            (short)(int)_formType, Jalsano.Framework.Common.ConvertToInt(hdnChallanID.Value), txtDeductionName.Text);
+            (int)_formType, Jalsano.Framework.Common.ConvertToInt(hdnChallanID.Value), txtDeductionName.Text);
 
         int extraRows = ((totalRowCount % pageSize) > 0) ? 1 : 0;
         int totalPages = ((totalRowCount - totalRowCount % pageSize) / pageSize) + extraRows;
@@ -2036,7 +2036,7 @@ public partial class DisplayLinkedChallans : BasePage
             int challanCount = GetChallanCount(Convert.ToInt32(ddlType.SelectedItem.Value));
             UpdateStatusOfChallan(1, challanCount, 10);
             deductionCount = new Jalsano.TDS.BusinessLayer.Facade.ChallanDeductionLinkFacade().GetDedsCount(
-                    SessionHelper.Current.SelectedBranchID, (int)(short)(int)_formType, Jalsano.Framework.Common.ConvertToInt(hdnChallanID.Value), txtLinkedDeductionName.Text);
+                    SessionHelper.Current.SelectedBranchID, (int)_formType, Jalsano.Framework.Common.ConvertToInt(hdnChallanID.Value), txtLinkedDeductionName.Text);
 
             LoadDeductionsToUnlink(1, 10, Jalsano.Framework.Common.ConvertToInt(hdnChallanID.Value));
 
@@ -2045,7 +2045,7 @@ public partial class DisplayLinkedChallans : BasePage
             LoadDedsPaged(1, 10, Jalsano.Framework.Common.ConvertToInt(hdnChallanID.Value));
 
             UpdateStatusOfDeds(1, new Jalsano.TDS.BusinessLayer.Facade.ChallanDeductionLinkFacade().GetDedsCount(
-                    SessionHelper.Current.SelectedBranchID, (int)(short)(int)_formType, Jalsano.Framework.Common.ConvertToInt(hdnChallanID.Value), txtDeductionName.Text), 10);
+                    SessionHelper.Current.SelectedBranchID, (int)_formType, Jalsano.Framework.Common.ConvertToInt(hdnChallanID.Value), txtDeductionName.Text), 10);
         }
     }
 
@@ -2056,7 +2056,7 @@ public partial class DisplayLinkedChallans : BasePage
         LoadDeductionsToUnlink(1, 10, Jalsano.Framework.Common.ConvertToInt(hdnChallanID.Value));
 
         int deductionCount = new Jalsano.TDS.BusinessLayer.Facade.ChallanDeductionLinkFacade().GetDedsCount(SessionHelper.Current.SelectedBranchID,
-           (short)(int)_formType, Jalsano.Framework.Common.ConvertToInt(hdnChallanID.Value), txtLinkedDeductionName.Text);
+           (int)_formType, Jalsano.Framework.Common.ConvertToInt(hdnChallanID.Value), txtLinkedDeductionName.Text);
 
         UpdateStatusToUnlink(1, deductionCount, 10);
     }
@@ -2086,7 +2086,7 @@ public partial class DisplayLinkedChallans : BasePage
         int pageSize = Convert.ToInt32(selPageSizeUnlink.Value);
 
         int totalRowCount = new Jalsano.TDS.BusinessLayer.Facade.ChallanDeductionLinkFacade().GetDedsCount(SessionHelper.Current.SelectedBranchID,
-            (short)(int)_formType, Jalsano.Framework.Common.ConvertToInt(hdnChallanID.Value), txtLinkedDeductionName.Text);
+            (int)_formType, Jalsano.Framework.Common.ConvertToInt(hdnChallanID.Value), txtLinkedDeductionName.Text);
         selPageIndexUnlink.Value = "1";
         LoadDeductionsToUnlink(1, pageSize, Jalsano.Framework.Common.ConvertToInt(hdnChallanID.Value));
         UpdateSelectUnselect();
@@ -2100,7 +2100,7 @@ public partial class DisplayLinkedChallans : BasePage
         int pageSize = Convert.ToInt32(selPageSizeUnlink.Value);
 
         int totalRowCount = new Jalsano.TDS.BusinessLayer.Facade.ChallanDeductionLinkFacade().GetDedsCount(SessionHelper.Current.SelectedBranchID,
-            (short)(int)_formType, Jalsano.Framework.Common.ConvertToInt(hdnChallanID.Value), txtLinkedDeductionName.Text);
+            (int)_formType, Jalsano.Framework.Common.ConvertToInt(hdnChallanID.Value), txtLinkedDeductionName.Text);
 
         int extraRows = totalRowCount % pageSize;
         int totalPages = ((totalRowCount - extraRows) / pageSize);
@@ -2121,7 +2121,7 @@ public partial class DisplayLinkedChallans : BasePage
         int pageSize = Convert.ToInt32(selPageSizeUnlink.Value);
 
         int totalRowCount = new Jalsano.TDS.BusinessLayer.Facade.ChallanDeductionLinkFacade().GetDedsCount(SessionHelper.Current.SelectedBranchID,
-            (short)(int)_formType, Jalsano.Framework.Common.ConvertToInt(hdnChallanID.Value), txtLinkedDeductionName.Text);
+            (int)_formType, Jalsano.Framework.Common.ConvertToInt(hdnChallanID.Value), txtLinkedDeductionName.Text);
 
         int extraRows = ((totalRowCount % pageSize) > 0) ? 1 : 0;
         int totalPages = ((totalRowCount - totalRowCount % pageSize) / pageSize) + extraRows;
@@ -2142,7 +2142,7 @@ public partial class DisplayLinkedChallans : BasePage
         int pageSize = Convert.ToInt32(selPageSizeUnlink.Value);
 
         int totalRowCount = new Jalsano.TDS.BusinessLayer.Facade.ChallanDeductionLinkFacade().GetDedsCount(SessionHelper.Current.SelectedBranchID,
-            (short)(int)_formType, Jalsano.Framework.Common.ConvertToInt(hdnChallanID.Value), txtLinkedDeductionName.Text);
+            (int)_formType, Jalsano.Framework.Common.ConvertToInt(hdnChallanID.Value), txtLinkedDeductionName.Text);
 
         int extraRows = ((totalRowCount % pageSize) > 0) ? 1 : 0;
         int totalPages = ((totalRowCount - totalRowCount % pageSize) / pageSize) + extraRows;
@@ -2160,10 +2160,10 @@ public partial class DisplayLinkedChallans : BasePage
         if (!(int.TryParse(txtLinkedDeductionGoToPage.Text, out result)))
             return;
 
-        selPageSizeUnlink.Value = Convert.ToString(ddlLinkedDeductionGoTo.Text);
+        selPageSizeUnlink.Value = ddlLinkedDeductionGoTo.Text;
         int pageSize = Convert.ToInt32(selPageSizeUnlink.Value);
         int totalRowCount = new Jalsano.TDS.BusinessLayer.Facade.ChallanDeductionLinkFacade().GetDedsCount(SessionHelper.Current.SelectedBranchID,
-            (short)(int)_formType, Jalsano.Framework.Common.ConvertToInt(hdnChallanID.Value), txtLinkedDeductionName.Text);
+            (int)_formType, Jalsano.Framework.Common.ConvertToInt(hdnChallanID.Value), txtLinkedDeductionName.Text);
 
         int extraRows = ((totalRowCount % pageSize) > 0) ? 1 : 0;
         int totalPages = ((totalRowCount - totalRowCount % pageSize) / pageSize) + extraRows;
@@ -2200,7 +2200,7 @@ public partial class DisplayLinkedChallans : BasePage
         }
 
         int totalRowCount = new Jalsano.TDS.BusinessLayer.Facade.ChallanDeductionLinkFacade().GetDedsCount(SessionHelper.Current.SelectedBranchID,
-            (short)(int)_formType, Jalsano.Framework.Common.ConvertToInt(hdnChallanID.Value), this.txtLinkedDeductionName.Text);
+            (int)_formType, Jalsano.Framework.Common.ConvertToInt(hdnChallanID.Value), this.txtLinkedDeductionName.Text);
 
         int extraRows = ((totalRowCount % pageSize) > 0) ? 1 : 0;
         int totalPages = ((totalRowCount - totalRowCount % pageSize) / pageSize) + extraRows;
