@@ -90,9 +90,7 @@ public partial class DisplayLinkedChallans : BasePage
 
     private void LoadSections()
     {
-        List<Jalsano.TDS.BusinessObjects.TaxSections> taxSections = new List<Jalsano.TDS.BusinessObjects.TaxSections>();
-
-        taxSections = new Jalsano.TDS.BusinessLayer.Facade.DeductionFacade().GetTaxSecs((int)_formType);
+        List<Jalsano.TDS.BusinessObjects.TaxSections> taxSections = new Jalsano.TDS.BusinessLayer.Facade.DeductionFacade().GetTaxSecs((int)_formType);
         // For financial years up to 2012, sections 25, 23 and 24 are dropped; from later years
         // only 23 and 24 are dropped. Each id is removed once, only if present.
         if (Jalsano.Framework.Common.ConvertToInt(SessionHelper.Current.FinYear) <= 2012)
@@ -209,8 +207,7 @@ public partial class DisplayLinkedChallans : BasePage
 
     private void LoadChallans(int pageIndex, int pageSize, int IsLinked)
     {
-        List<Jalsano.TDS.BusinessObjects.Challan> challans = new List<Jalsano.TDS.BusinessObjects.Challan>();
-        challans = new Jalsano.TDS.BusinessLayer.Facade.ChallanFacade().GetAllChallans(pageIndex, pageSize
+        List<Jalsano.TDS.BusinessObjects.Challan> challans = new Jalsano.TDS.BusinessLayer.Facade.ChallanFacade().GetAllChallans(pageIndex, pageSize
             , SessionHelper.Current.SelectedBranchID, (int)_formType, ddlChallanSection.SelectedItem == null ? -1 : Convert.ToInt32(ddlChallanSection.SelectedItem.Value),
             ddlChallanQuarter.SelectedItem == null ? -1 : Convert.ToInt32(ddlChallanQuarter.SelectedItem.Value), IsLinked);
 
@@ -1218,7 +1215,7 @@ public partial class DisplayLinkedChallans : BasePage
     protected void txtChallanGoToPage_TextChanged(object sender, EventArgs e)
     {
         int pageSize = Convert.ToInt32(selPageSizeChallan.Value);
-        int result = 5;
+        int result;
 
         if (!(int.TryParse(txtChallanGoToPage.Text, out result)))
         {
@@ -1528,7 +1525,7 @@ public partial class DisplayLinkedChallans : BasePage
     {
         UpdateSessionForUnlinkedDeductions(); 
         int pageSize = Convert.ToInt32(selPageSizeUnlinked.Value);
-        int result = 5;
+        int result;
 
         if (!(int.TryParse(txtUnLinkedDeductionGoToPage.Text, out result)))
         {
@@ -1839,7 +1836,7 @@ public partial class DisplayLinkedChallans : BasePage
     protected void txtDeductionGoToPage_TextChanged(object sender, EventArgs e)
     {
         int pageSize = Convert.ToInt32(selPageSizeDeds.Value);
-        int result = 5;
+        int result;
 
         if (!(int.TryParse(txtDeductionGoToPage.Text, out result)))
         {
@@ -2186,7 +2183,7 @@ public partial class DisplayLinkedChallans : BasePage
     {
         UpdateSession();
         int pageSize = Convert.ToInt32(selPageSizeUnlink.Value);
-        int result = 5;
+        int result;
 
         if (!(int.TryParse(txtLinkedDeductionGoToPage.Text, out result)))
         {
