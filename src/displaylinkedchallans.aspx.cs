@@ -308,7 +308,7 @@ public partial class DisplayLinkedChallans : BasePage
     }
     #endregion
 
-    #region View-1 [Linked]
+    #region Deductions
     /// <summary>
     /// Loads one page of deductions linked to challanID, filtered by deductee name. DefaultDate
     /// deducted dates are shown blank. hdnDedsCount holds the row count of this page, not the
@@ -1318,7 +1318,7 @@ public partial class DisplayLinkedChallans : BasePage
     }
     #endregion
 
-    #region Events1
+    #region Unlink All
     /// <summary>
     /// The audit file is written only under the UBI license. Its folder is named from the financial
     /// year, for example 2023 gives "2023-24". The file name uses user, branch code and a 12-hour
@@ -1405,7 +1405,7 @@ public partial class DisplayLinkedChallans : BasePage
     }
     #endregion
 
-    #region Events2
+    #region Unlinked Deductions
     protected void btnUnLinkedDeductionFirst_Click(object sender, EventArgs e)
     {
         // Selections on the current page are saved into ViewState before the page changes.
@@ -1728,7 +1728,7 @@ public partial class DisplayLinkedChallans : BasePage
     }
     #endregion
 
-    #region Events3
+    #region Deduction Details
     protected void btnLoadDeduction_Click(object sender, EventArgs e)
     {
         selPageSizeDeds.Value = "10";
@@ -1947,7 +1947,7 @@ public partial class DisplayLinkedChallans : BasePage
     }
     #endregion
 
-    #region Events4
+    #region Unlink Selected
     /// <summary>
     /// The quarter label maps "Quarter1" to "Quarter3" onto 1 to 3; any other text counts as
     /// quarter 4. Unlinking stops if an eReturn was generated for that quarter and form.
@@ -2314,7 +2314,7 @@ public partial class DisplayLinkedChallans : BasePage
     }
 
     #endregion
-    #region Usage
+    #region Constructor
     public DisplayLinkedChallans()
     {
     }
